@@ -166,6 +166,9 @@ namespace OldPortalMetal
         {
             if (ZNet.instance != null && ZNet.instance.IsServer()) return; // server already has it
             if (pkg == null) return;
+            // Only the server's package is taken; one routed from any other peer is ignored.
+            ZNetPeer serverPeer = ZNet.instance?.GetServerPeer();
+            if (serverPeer == null || sender != serverPeer.m_uid) return;
 
             // All six fields are read before the lock check, in the same order BuildConfigPackage
             // writes them.

@@ -113,6 +113,9 @@ public class ZNet
 
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
 
+    /// <summary>On a client, its one peer: the server; null on a server or before the handshake.</summary>
+    public ZNetPeer GetServerPeer() => !_isServer && m_peers.Count > 0 ? m_peers[0] : null;
+
     private ZNetPeer GetPeer(ZRpc rpc) => m_peers.Find(p => p.m_rpc == rpc);
 
     /// <summary>The peer behind rpc has finished its handshake.</summary>

@@ -163,6 +163,11 @@ public class PluginTests
     public void ClientSync_Locked_WritesAppliesAndBuffers()
     {
         Start("client");
+        Host.Handle("join 1 server.host");
+
+        // A package relayed from another client is ignored.
+        Assert.Empty(Host.Handle("recv 7 OldPortalMetal_SyncConfig " + Package(true, "Relayed")));
+        Assert.Equal("Saved Portal", Plugin.PortalName.Value);
 
         Assert.Empty(Host.Handle("recv 1 OldPortalMetal_SyncConfig " + Package(true, "Server Portal")));
         Assert.Equal("Server Portal", Plugin.PortalName.Value);
@@ -176,6 +181,7 @@ public class PluginTests
     public void ClientSync_Unlocked_OnlyClearsTheBuffer()
     {
         Start("client");
+        Host.Handle("join 1 server.host");
         Host.Handle("recv 1 OldPortalMetal_SyncConfig " + Package(true, "Server Portal"));
         Host.Handle("recv 1 OldPortalMetal_SyncConfig " + Package(false, "Other"));
 
@@ -188,6 +194,7 @@ public class PluginTests
     public void ClientEditUnderLock_IsForwardedAndReverted()
     {
         Start("client");
+        Host.Handle("join 1 server.host");
         Host.Handle("recv 1 OldPortalMetal_SyncConfig " + Package(true, "Server Portal"));
 
         string sent = Assert.Single(Host.Handle("set PortalName Mine"));
