@@ -75,7 +75,7 @@ public class PluginTests
         return (locked, pkg.ReadString());
     }
 
-    // ---- one test a job ----
+    // ---- what the plug-in does, one test each ----
 
     [Fact]
     public void Load_TakesSavedValuesElseDefaultsAndWritesTheFile()
@@ -225,7 +225,7 @@ public class PluginTests
         Assert.Equal("Stone:1", Cost());
     }
 
-    // ---- the rules the jobs rest on ----
+    // ---- the recipe, station and admin rules beneath ----
 
     [Fact]
     public void Recipe_SkipsBadEntriesKeepsTheOldCostWhenNoneIsValidAndListsThePieceOnce()
